@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
 using Microsoft.Win32;
+using IniParser.Model;
+using PridaNor.ConfigFileManagement;
 
-namespace EvviVex
+namespace PridaNor.Helpers
 {
     public class RegistryUtils
     {
@@ -11,7 +13,7 @@ namespace EvviVex
         /// product key, the section or the value is missing, or when reading fails; errors are
         /// logged, never thrown.
         /// </summary>
-        public static string GetValue(string key, string item)
+        public static string GetValue(string key, string item, string Logname = "PridaNor.log")
 
         {
             string sReturn = "";
@@ -59,7 +61,7 @@ namespace EvviVex
                             catch (Exception ex)
 
                             {
-                                Helpers.WriteLine("Failed RegistryUtils GetValue : " + ex.Message, true, 5);
+                                Log.WriteLine("Failed RegistryUtils GetValue : " + ex.Message, true, 5, Logname);
 
                             }
 
@@ -75,7 +77,7 @@ namespace EvviVex
             catch (Exception ex)
 
             {
-                Helpers.WriteLine("Error GetValue" + ex.Message, true, 0);
+                Log.WriteLine("Error GetValue" + ex.Message, true, 0, Logname);
 
 
             }
@@ -87,7 +89,7 @@ namespace EvviVex
         /// Writes a string value, creating the section when it is absent. Does nothing if the
         /// product key itself is missing; any failure is logged and swallowed.
         /// </summary>
-        public static void SetValue(string Key, string item, string NewValue)
+        public static void SetValue(string Key, string item, string NewValue, bool LogChange = false)
 
         {
 
@@ -118,6 +120,8 @@ namespace EvviVex
                         {
 
                             subKey.SetValue(item, NewValue);
+                            if (LogChange)
+                                Log.WriteLine("Registry changed: " + Key + "\\" + item + " = " + NewValue, false, 5);
 
                         }
 
@@ -130,11 +134,44 @@ namespace EvviVex
             catch (Exception ex)
 
             {
-                Helpers.WriteLine("Failed RegistryUtils SetValue : " + ex.Message, true, 5);
+                Log.WriteLine("Failed RegistryUtils SetValue : " + ex.Message, true, 5);
 
             }
 
         }
+        /// <summary>
+        /// Writes each key of each section of ConfigurationINI.INIConfig under the product key
+        /// where the registry has no value of that name yet; values already there stay.
+        /// </summary>
+        public static void CreateRegistryEntries()
+        {
+            try
+            {
+                if (ConfigurationINI.INIConfig == null)
+                    return;
+                using (RegistryKey parentKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\GarleVan", true))
+                {
+                    if (parentKey == null)
+                        return;
+                    foreach (SectionData section in ConfigurationINI.INIConfig.Sections)
+                    {
+                        using (RegistryKey subKey = parentKey.CreateSubKey(section.SectionName))
+                        {
+                            foreach (KeyData keyData in section.Keys)
+                            {
+                                if (subKey.GetValue(keyData.KeyName) == null)
+                                    subKey.SetValue(keyData.KeyName, keyData.Value ?? "");
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.WriteLine("Failed RegistryUtils CreateRegistryEntries : " + ex.Message, true, 5);
+            }
+        }
+
         /// <summary>
         /// Copies the section to the new name, then deletes the old tree. The delete runs only
         /// after the copy finishes, so a failed copy leaves the source in place. Returns true even
@@ -152,7 +189,7 @@ namespace EvviVex
             }
             catch (Exception ex)
             {
-                Helpers.WriteLine("Failed RegistryUtils RenameSubKey : " + ex.Message, true, 5);
+                Log.WriteLine("Failed RegistryUtils RenameSubKey : " + ex.Message, true, 5);
                 return true;
             }
         }

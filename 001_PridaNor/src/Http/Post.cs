@@ -106,7 +106,7 @@ namespace PridaNor.Http
                                 {
                                     try
                                     {
-                                        var deserializedResponse = JsonConvert.DeserializeObject<SendFile.Data>(responseString);
+                                        var deserializedResponse = JsonConvert.DeserializeObject<ProcessManagement.WelfareCheck.Data>(responseString);
                                     }
                                     catch (Exception ex)
                                     {
@@ -146,7 +146,7 @@ namespace PridaNor.Http
                                 {
                                     try
                                     {
-                                        var deserializedResponse = JsonConvert.DeserializeObject<SendFile.Data>(responseString);
+                                        var deserializedResponse = JsonConvert.DeserializeObject<ProcessManagement.WelfareCheck.Data>(responseString);
                                     }
                                     catch (Exception ex)
                                     {
