@@ -54,7 +54,7 @@ namespace PridaNor.Http
                             client.DefaultRequestHeaders.Add("Authorization", "Bearer " + PridaNor.Helpers.RegistryUtils.GetValue("Settings", "APIToken", "PridaNor.log"));
                             bytes = Encoding.UTF8.GetBytes(Message);
                             metaDataContent = new ByteArrayContent(bytes);
-                            metaDataContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("gzip");
+                            metaDataContent.Headers.TryAddWithoutValidation("Content-Type", "gzip");
                         }
                         else if (url.Contains("callpop"))
                         {
@@ -67,14 +67,14 @@ namespace PridaNor.Http
 
                                 using (StreamWriter writer = new StreamWriter(new MemoryStream()))
                                 {
-                                    client.DefaultRequestHeaders.Add("Content-Encoding", "gzip");
                                     client.DefaultRequestHeaders.AcceptEncoding.Add(
                                     new StringWithQualityHeaderValue("gzip"));
 
                                     bytes = Compression.Compress(new MemoryStream(Encoding.UTF8.GetBytes(Message)));
 
                                     metaDataContent = new ByteArrayContent(bytes);
-                                    metaDataContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("gzip");
+                                    metaDataContent.Headers.ContentEncoding.Add("gzip");
+                                    metaDataContent.Headers.TryAddWithoutValidation("Content-Type", "gzip");
                                 }
                             }
                             else
