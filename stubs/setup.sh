@@ -2,13 +2,15 @@
 # Set-up for the stand-in of the vendor's web service (stubs/server.py), run as root; safe to run
 # again. Makes a local CA and a certificate for the service's four host names (kept out of git in
 # stubs/certs), installs the CA (Debian's Mono takes it into its own store through the
-# update-ca-certificates hook) and maps the four names to this machine in /etc/hosts.
+# update-ca-certificates hook) and maps the four names to this machine in /etc/hosts. Each CA gets
+# a subject of its own: Mono's store files certificates by subject hash, and a new CA under an old
+# subject would be dropped with the one it replaces.
 set -euo pipefail
 cd "$(dirname "$0")"
 names="www.garlevan.com www.garlevan.example www.vendor.example www.clinic-service.example"
 mkdir -p certs
 if [ ! -f certs/server.pem ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PridaNor stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PridaNor stand-in CA $(date +%s%N)" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
     -keyout certs/ca.key -out certs/ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=www.garlevan.com" -keyout certs/server.key -out certs/server.csr 2>/dev/null

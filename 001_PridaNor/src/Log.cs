@@ -26,13 +26,6 @@ namespace PridaNor
             {
                 if (Verbose)
                     Console.WriteLine(line);
-            }
-            catch (Exception)
-            {
-            }
-
-            try
-            {
                 lock (LogLock)
                 {
                     File.AppendAllText(BasicInfo.RDPath + Logname, line + Environment.NewLine);
