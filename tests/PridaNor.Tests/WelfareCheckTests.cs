@@ -32,14 +32,20 @@ namespace PridaNor.Tests
             Assert.False(WelfareCheck.Updater());
 
             File.Copy("/bin/sleep", Folder + "GarleVan");
+            string zone = Environment.GetEnvironmentVariable("TZ");
             using (Process tray = Process.Start(new ProcessStartInfo(Folder + "GarleVan", "60") { UseShellExecute = false }))
             {
                 try
                 {
+                    Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+                    TimeZoneInfo.ClearCachedData();
+                    RegistryUtils.SetValue("API", "TrayLastCheck", DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"));
                     Assert.True(WelfareCheck.Tray());
                 }
                 finally
                 {
+                    Environment.SetEnvironmentVariable("TZ", zone);
+                    TimeZoneInfo.ClearCachedData();
                     tray.Kill();
                     tray.WaitForExit();
                 }

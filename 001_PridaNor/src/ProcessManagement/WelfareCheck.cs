@@ -135,7 +135,7 @@ namespace PridaNor.ProcessManagement
 
                 if (localByNameService.Length >= 1)
                 {
-                    if (Convert.ToInt32(currentTime.Subtract(localByNameService.First().StartTime.ToUniversalTime()).TotalMinutes) > 10)
+                    if (Convert.ToInt32(currentTime.Subtract(localByNameService.First().StartTime).TotalMinutes) > 10)
                     {
                         DateTime lastQueryTime = DateTime.ParseExact(PridaNor.Helpers.RegistryUtils.GetValue("Clinic-" + OfficeId, "DatabaseLastQuery", "PridaNor.log"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                         if (Convert.ToInt32(currentTime.Subtract(lastQueryTime).TotalMinutes) > 15)
@@ -180,7 +180,7 @@ namespace PridaNor.ProcessManagement
 
                 if (localByNameTray.Length >= 1)
                 {
-                    if (Convert.ToInt32(currentTime.Subtract(localByNameTray.First().StartTime.ToUniversalTime()).TotalMinutes) > 5)
+                    if (Convert.ToInt32(currentTime.Subtract(localByNameTray.First().StartTime).TotalMinutes) > 5)
                     {
                         DateTime lastTrayEvent = DateTime.ParseExact(PridaNor.Helpers.RegistryUtils.GetValue("API", "TrayLastCheck", "PridaNor.log"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                         if (Convert.ToInt32(currentTime.Subtract(lastTrayEvent).TotalMinutes) > 10)
@@ -210,7 +210,7 @@ namespace PridaNor.ProcessManagement
                 DateTime currentTime = DateTime.Now;
 
                 Process[] localByName = Process.GetProcessesByName("EvviVex");
-                if (Convert.ToInt32(currentTime.Subtract(localByName.First().StartTime.ToUniversalTime()).TotalMinutes) > 5)
+                if (Convert.ToInt32(currentTime.Subtract(localByName.First().StartTime).TotalMinutes) > 5)
                 {
                     DateTime lastUpdaterEvent = DateTime.ParseExact(PridaNor.Helpers.RegistryUtils.GetValue("API", "LastUpdaterEvent", "PridaNor.log"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     if (Convert.ToInt32(currentTime.Subtract(lastUpdaterEvent).TotalMinutes) > 10)
