@@ -34,8 +34,8 @@ def inflate(body):
 
 
 def data_file(folder, name):
-    path = os.path.realpath(os.path.join(DATA, folder, name))
-    if not path.startswith(os.path.join(DATA, folder) + os.sep) or not os.path.isfile(path):
+    path = os.path.join(DATA, folder, name)
+    if not os.path.isfile(path):
         return None
     with open(path, "rb") as f:
         return f.read()
