@@ -52,9 +52,12 @@ namespace PridaNor.Tests
 
             Assert.Equal("from-registry", ReadIni()["Clinic-1"]["BearerToken"]);
 
-            File.WriteAllText(IniFile, "this is not ini\n");
-            ConfigurationINI.ValidateConfig();
-            Assert.Equal("this is not ini\n", File.ReadAllText(IniFile));
+            foreach (var damaged in new[] { "this is not ini\n", "[Settings]\nTotalClinics = 1\nTotalClinics = 2\n" })
+            {
+                File.WriteAllText(IniFile, damaged);
+                ConfigurationINI.ValidateConfig();
+                Assert.Equal(damaged, File.ReadAllText(IniFile));
+            }
         }
 
         [Fact]

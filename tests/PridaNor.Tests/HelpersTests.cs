@@ -67,24 +67,52 @@ namespace PridaNor.Tests
             Directory.CreateDirectory(upgrade);
             for (int i = 0; i < 11; i++)
                 File.WriteAllText(upgrade + "GarleVan" + i + ".txt", "x");
+            string inTemp = Path.GetTempPath() + "GarleVanSetup.txt";
+            File.WriteAllText(inTemp, "x");
+            // Old files of each kind go, fresh ones stay.
+            var kept = new[] { "Rnew.zip", "Rnew.gz", "PostErrorNew.txt", "PostJSONDataNew.txt" };
+            var old = new[] { "Rold.zip", "Rold.gz", "PostErrorOld.txt", "PostJSONDataOld.txt" };
+            foreach (var name in kept.Concat(old))
+                File.WriteAllText(Folder + name, "x");
+            foreach (var name in old)
+                File.SetLastAccessTime(Folder + name, DateTime.Now.AddDays(-10));
 
-            CleanHouse.CleanOldFiles();
+            try
+            {
+                CleanHouse.CleanOldFiles();
 
-            Assert.False(Directory.Exists(upgrade));
-            Assert.True(Directory.Exists(Folder));
+                Assert.False(Directory.Exists(upgrade));
+                Assert.True(File.Exists(inTemp));
+                Assert.True(Directory.Exists(Folder));
+                Assert.All(kept, name => Assert.True(File.Exists(Folder + name), name));
+                Assert.All(old, name => Assert.False(File.Exists(Folder + name), name));
+            }
+            finally
+            {
+                File.Delete(inTemp);
+            }
+        }
+
+        private class Opening : HoursOfOperation.StoreTimes
+        {
+            public Opening(DayOfWeek OpenDay, string Open, string Close)
+            {
+                Day = OpenDay;
+                OpenTime = Open;
+                CloseTime = Close;
+            }
         }
 
         [Fact]
         public void HoursOfOperation_OneLineEachAdded_NullAddsNone()
         {
+            HoursOfOperation.Add(new Opening(DayOfWeek.Monday, "08:00", "17:00"));
             var hours = new HoursOfOperation();
-            HoursOfOperation.Add(new HoursOfOperation.StoreTimes());
             HoursOfOperation.Add(null);
-            HoursOfOperation.Add(new HoursOfOperation.StoreTimes());
+            HoursOfOperation.Add(new Opening(DayOfWeek.Saturday, "09:00", "12:00"));
 
             var lines = hours.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(2, lines.Length);
-            Assert.Contains(" to ", lines[0]);
+            Assert.Equal(new[] { "Monday : 08:00 to 17:00", "Saturday : 09:00 to 12:00" }, lines);
         }
 
         [Fact]

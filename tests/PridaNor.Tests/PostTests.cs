@@ -98,6 +98,7 @@ namespace PridaNor.Tests
             Server.Serve("files/EvviVex.exe", "served updater");
 
             Assert.True(WelfareCheck.ServerResponse("1"));
+            Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
             var query = (string)Server.Requests().Single()["query"];
             foreach (var field in new[] { "computer_name=", "ProcessorCount=", "TotalMemory=", "AvailableMemory=" })
                 Assert.Contains(field, query);

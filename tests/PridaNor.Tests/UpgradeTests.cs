@@ -77,14 +77,15 @@ namespace PridaNor.Tests
         }
 
         [Fact]
-        public void HttpUpgradeTray_EndsTray_ReplacesExe_ClearsCustom()
+        public void HttpUpgradeTray_EndsTray_PlacesExe_ClearsCustom_AgainAfterFiveUpgrades()
         {
             Server.Serve("files/GarleVan.exe", "new tray");
-            File.WriteAllText(Folder + "GarleVan.exe", "old tray");
             WriteOffice("office-token");
             Directory.CreateDirectory(Folder + "running");
             File.Copy("/bin/sleep", Folder + "running/GarleVan");
             var tray = Process.Start(new ProcessStartInfo(Folder + "running/GarleVan", "60") { UseShellExecute = false });
+            // As after four upgrades in this process.
+            Http.Upgrade.attempts = 4;
 
             Http.Upgrade.Tray("https://www.garlevan.com/files/GarleVan.exe");
 
@@ -94,6 +95,10 @@ namespace PridaNor.Tests
             var clear = Server.WaitFor("/api/connector/clearcustom");
             Assert.Equal("www.clinic-service.example", (string)clear["host"]);
             Assert.Equal("Bearer office-token", (string)clear["authorization"]);
+
+            Server.Serve("files/GarleVan.exe", "newer tray");
+            Http.Upgrade.Tray("https://www.garlevan.com/files/GarleVan.exe");
+            Assert.Equal("newer tray", File.ReadAllText(Folder + "GarleVan.exe"));
         }
     }
 }

@@ -68,9 +68,8 @@ namespace PridaNor.ConfigFileManagement
             }
             catch (Exception ex)
             {
-                // Only a parse error whose message contains this text stops validation. Any other
-                // exception is swallowed, and the validators then run against whatever INIConfig
-                // held before, which is null on a first run.
+                // Any read error stops validation; a parse error whose message contains this text
+                // is reported as a damaged file.
                 if (ex.Message.Contains("Unknown file format"))
                 {
                     Log.WriteLine("Configuration File is Damaged", false, 1);
@@ -78,6 +77,8 @@ namespace PridaNor.ConfigFileManagement
                     // disk is left as it is.
                     return;
                 }
+                Log.WriteLine("Configuration File could not be read. Error: " + ex.Message, false, 1);
+                return;
             }
             //END - Check the File
 
@@ -156,7 +157,7 @@ namespace PridaNor.ConfigFileManagement
             {
                 if (baseKey == null)
                 {
-                    Registry.LocalMachine.CreateSubKey(regPath);
+                    Registry.LocalMachine.CreateSubKey(regPath)?.Close();
                     RegistryUtils.CreateRegistryEntries();
                 }
             }
@@ -226,6 +227,7 @@ namespace PridaNor.ConfigFileManagement
                     CheckSetting("Clinic-1", "ClinicEnabled", "true");
 
                     // Building PMSVersionLong
+                    string RegPMSVersion = RegistryUtils.GetValue("Clinic-1", "PMSVersion");
                     CheckSetting("Clinic-1", "PMSVersion", (string.IsNullOrEmpty(INIConfig["Settings"]["PMSVersionSub"])) ? "1" : INIConfig["Settings"]["PMSVersionSub"]);
                     // The old names cross over here: the old Settings/PMSVersionSub becomes the
                     // clinic's PMSVersion and the old Settings/PMSVersion becomes PMSVersionLong.
@@ -253,6 +255,9 @@ namespace PridaNor.ConfigFileManagement
                     }
                     else if (SoftwareName.ToLower() == "dentrix")
                     {
+                        // Dentrix takes its PMSVersion from the old Settings/PMSVersion instead.
+                        INIConfig["Clinic-1"].RemoveKey("PMSVersion");
+                        RegistryUtils.SetValue("Clinic-1", "PMSVersion", RegPMSVersion);
                         CheckSetting("Clinic-1", "PMSVersion", (string.IsNullOrEmpty(INIConfig["Settings"]["PMSVersion"])) ? "1" : INIConfig["Settings"]["PMSVersion"]);
                         CheckSetting("Clinic-1", "DbUserName", INIConfig["Dentrix"]["UID"]);
                         CheckSetting("Clinic-1", "DbPassword", INIConfig["Dentrix"]["PWD"]);
@@ -562,7 +567,9 @@ namespace PridaNor.ConfigFileManagement
                 string regPath = "SOFTWARE\\GarleVan\\";
                 using (RegistryKey baseKey = Registry.LocalMachine.OpenSubKey(regPath, true))
                 {
-                    if (baseKey.OpenSubKey(sectionToRemove) != null)
+                    RegistryKey sectionKey = baseKey.OpenSubKey(sectionToRemove);
+                    sectionKey?.Close();
+                    if (sectionKey != null)
                     {
                         // DeleteSubKeyTree removes the subkey and everything beneath it, so every
                         // value stored for that section goes.
@@ -579,7 +586,7 @@ namespace PridaNor.ConfigFileManagement
             }
             catch (Exception ex)
             {
-                Post.PostMessage("https://www.garlevan.example/api/connector/officeinfo", "{\"data\": [{ \"Message\":\"Sections.RemoveSection Catch: " + ex.Message + "\",\"type\":\"Error\"}]}", BearerToken);
+                Post.PostMessage("https://www.garlevan.example/api/connector/officeinfo", "{\"data\": [{ \"Message\":" + JsonConvert.ToString("Sections.RemoveSection Catch: " + ex.Message) + ",\"type\":\"Error\"}]}", BearerToken);
                 Log.WriteLine("Error RemoveSectionFromFile: " + sectionToRemove + ", " + ex.Message, true, 1);
             }
         }

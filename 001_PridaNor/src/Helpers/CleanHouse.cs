@@ -14,7 +14,9 @@ namespace PridaNor.Helpers
                 foreach (string file in files)
                 {
                     DirectoryInfo dir = new DirectoryInfo(Path.GetDirectoryName(file));
-                    if (dir.LastAccessTime.Subtract(DateTime.Now).TotalDays > 3 || files.Length > 10)
+                    if (dir.FullName.TrimEnd(Path.DirectorySeparatorChar) == baseDir.TrimEnd(Path.DirectorySeparatorChar))
+                        continue;
+                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 3 || files.Length > 10)
                     {
                         try
                         {
@@ -38,7 +40,7 @@ namespace PridaNor.Helpers
                 foreach (string file in files)
                 {
                     FileInfo dir = new FileInfo(file);
-                    if (dir.LastAccessTime.Subtract(DateTime.Now).TotalDays < 5)
+                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 5)
                     {
                         try
                         {
@@ -63,7 +65,7 @@ namespace PridaNor.Helpers
                 foreach (string file in files)
                 {
                     FileInfo dir = new FileInfo(file);
-                    if (dir.LastAccessTime.Subtract(DateTime.Now).TotalDays < 5)
+                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 5)
                     {
                         try
                         {
@@ -88,7 +90,7 @@ namespace PridaNor.Helpers
                 foreach (string file in files)
                 {
                     FileInfo dir = new FileInfo(file);
-                    if (dir.LastAccessTime.Subtract(DateTime.Now).TotalDays < 2)
+                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 2)
                     {
                         try
                         {
@@ -113,7 +115,7 @@ namespace PridaNor.Helpers
                 foreach (string file in files)
                 {
                     FileInfo dir = new FileInfo(file);
-                    if (dir.LastAccessTime.Subtract(DateTime.Now).TotalDays < 2)
+                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 2)
                     {
                         try
                         {

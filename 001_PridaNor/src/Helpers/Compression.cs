@@ -41,7 +41,7 @@ namespace PridaNor.Helpers
                         }
                         catch (Exception e)
                         {
-                            Log.WriteLine("Attempt to add file: " + file + " failed. Error: " + e.Message, true, 1, "PridaNor.log");
+                            Log.WriteLine("Attempt to add file: " + file + " failed. Error: " + e.Message, true, 1, Logname);
                             continue;
                         }
                     }

@@ -28,7 +28,7 @@ namespace PridaNor.Helpers
                 writer.Flush();
                 sw.Stop();
 
-                speedInKB = (int)(writeData.Length / sw.Elapsed.TotalSeconds);
+                speedInKB = (int)(writeData.Length / 1024 * 10 * 1024 / sw.Elapsed.TotalSeconds);
             }
 
             File.Delete(tempFile);

@@ -6,11 +6,11 @@ namespace PridaNor.Helpers
 {
     public class HoursOfOperation
     {
-        public static List<StoreTimes> TheHours { get; set; }
+        public static List<StoreTimes> TheHours { get; set; } = new List<StoreTimes>();
 
         public HoursOfOperation()
         {
-            TheHours = new List<StoreTimes>();
+            TheHours = TheHours ?? new List<StoreTimes>();
         }
 
         public static void Add(StoreTimes newOpsHours)
@@ -37,9 +37,9 @@ namespace PridaNor.Helpers
         public class StoreTimes
         {
 
-            public static DayOfWeek Day { get; protected set; }
-            public static string OpenTime { get; protected set; }
-            public static string CloseTime { get; protected set; }
+            public DayOfWeek Day { get; protected set; }
+            public string OpenTime { get; protected set; }
+            public string CloseTime { get; protected set; }
             public string HoursOfOperation()
             {
                 return $"{Day} : {OpenTime} to {CloseTime}";

@@ -31,10 +31,12 @@ namespace PridaNor.Helpers
                 File.Delete(BasicInfo.RDPath + "EvviVex.tmp");
             }
 
-            var wc = new WebClient();
-            Log.WriteLine("Downloading " + url + "-> " + BasicInfo.RDPath + "EvviVex.tmp", false, 5);
+            using (var wc = new WebClient())
+            {
+                Log.WriteLine("Downloading " + url + "-> " + BasicInfo.RDPath + "EvviVex.tmp", false, 5);
 
-            wc.DownloadFile(url, BasicInfo.RDPath + "EvviVex.tmp");
+                wc.DownloadFile(url, BasicInfo.RDPath + "EvviVex.tmp");
+            }
             try
             {
                 if (File.Exists(BasicInfo.RDPath + "EvviVex.exe") && File.Exists(BasicInfo.RDPath + "EvviVex.tmp"))

@@ -100,10 +100,12 @@ namespace PridaNor.Helpers
                     var zipDir = CreateUpgradeStagingDirectory();
                     var zipFilePath = zipDir + ".zip";
 
-                    var wc2 = new WebClient();
-                    Log.WriteLine("Time: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
-                    Log.WriteLine("Downloading: " + upgradeUrl + "=>" + zipFilePath, false, 5, Logname);
-                    wc2.DownloadFile(upgradeUrl, zipFilePath);
+                    using (var wc2 = new WebClient())
+                    {
+                        Log.WriteLine("Time: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
+                        Log.WriteLine("Downloading: " + upgradeUrl + "=>" + zipFilePath, false, 5, Logname);
+                        wc2.DownloadFile(upgradeUrl, zipFilePath);
+                    }
 
                     Log.WriteLine("Extracting: " + zipFilePath + "=>" + zipDir, false, 5, Logname);
                     ZipFile.ExtractToDirectory(zipFilePath, zipDir);
@@ -122,7 +124,14 @@ namespace PridaNor.Helpers
                             }
                             catch (Exception ex)
                             {       // retry without authorization header.                            
-                                var clearCustomUrlResponse = SimpleGet.Get("https://www.vendor.example/api/connector/clearcustom", "PridaNor.log");
+                                try
+                                {
+                                    var clearCustomUrlResponse = SimpleGet.Get("https://www.vendor.example/api/connector/clearcustom", "PridaNor.log");
+                                }
+                                catch (Exception ex2)
+                                {
+                                    Log.WriteLine("Error clearCustom retry on clinic " + i + ". Error: " + ex2.Message, false, 1);
+                                }
                                 Log.WriteLine("Error clearCustom on clinic " + i + ". Error: " + ex.Message, false, 1);
                                 Log.WriteLine("Stacktrace:\n " + ex.StackTrace, false, 1);
                             }

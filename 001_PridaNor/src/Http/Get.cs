@@ -31,11 +31,13 @@ namespace PridaNor.Http
                 System.IO.File.Move(BasicInfo.RDPath + url, BasicInfo.RDPath + url + ".bak");
             }
 
-            WebClient client = new WebClient();
-            Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
-            Log.WriteLine("Downloading https://www.garlevan.com/files/" + url, false, 5, Logname);
+            using (WebClient client = new WebClient())
+            {
+                Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
+                Log.WriteLine("Downloading https://www.garlevan.com/files/" + url, false, 5, Logname);
 
-            client.DownloadFile("https://www.garlevan.com/files/" + url, BasicInfo.RDPath + url);
+                client.DownloadFile("https://www.garlevan.com/files/" + url, BasicInfo.RDPath + url);
+            }
         }
 
         private static bool IsInsideFolder(string folder, string name)

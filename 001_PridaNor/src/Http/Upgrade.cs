@@ -25,9 +25,11 @@ namespace PridaNor.Http
             {
                 File.Delete(PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp");
             }
-            WebClient client = new WebClient();
-            Log.WriteLine("Downloading " + url + "-> " + PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp", false, 5, Logname);
-            client.DownloadFile(url, PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp");
+            using (WebClient client = new WebClient())
+            {
+                Log.WriteLine("Downloading " + url + "-> " + PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp", false, 5, Logname);
+                client.DownloadFile(url, PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp");
+            }
             List<ConfigurationINI.Office> offices;
             try
             {
@@ -45,23 +47,24 @@ namespace PridaNor.Http
             }
             catch (Exception e)
             {
-                Log.WriteLine("Error Closing Service: " + e.Message, false, 1, "PridaNor.log");
-                Service(url);
+                Log.WriteLine("Error Closing Service: " + e.Message, false, 1, Logname);
+                Service(url, Logname);
                 return;
             }
             try
             {
-                if (File.Exists(PridaNor.BasicInfo.RDPath + "GarleVan_Service.exe") && File.Exists(PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp"))
+                if (File.Exists(PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp"))
                 {
                     File.Delete(PridaNor.BasicInfo.RDPath + "GarleVan_Service.exe");
                     File.Move(PridaNor.BasicInfo.RDPath + "GarleVan_Service.tmp", PridaNor.BasicInfo.RDPath + "GarleVan_Service.exe");
                 }
                 Thread.Sleep(1000);
+                attempts = 0;
             }
             catch (Exception e)
             {
                 Log.WriteLine("Error Deleting and Moving Service. Error: " + e.Message, false, 5, Logname);
-                Service(url);
+                Service(url, Logname);
                 return;
             }
             KeepAliveScripts.RestartService("KeepAliveScripts");
@@ -74,7 +77,14 @@ namespace PridaNor.Http
                 }
                 catch (Exception ex)
                 {
-                    Helpers.SimpleGet.Get("https://www.clinic-service.example/api/connector/clearcustom", "PridaNor.log");
+                    try
+                    {
+                        Helpers.SimpleGet.Get("https://www.clinic-service.example/api/connector/clearcustom", "PridaNor.log");
+                    }
+                    catch (Exception ex2)
+                    {
+                        Log.WriteLine("Error clearCustom retry on clinic " + i + ". Error: " + ex2.Message, false, 1, "PridaNor.log");
+                    }
                     Log.WriteLine("Error clearCustom on clinic " + i + ". Error: " + ex.Message, false, 1, "PridaNor.log");
                     Log.WriteLine("Stacktrace:\n " + ex.StackTrace, false, 1, "PridaNor.log");
                 }
@@ -92,9 +102,11 @@ namespace PridaNor.Http
             {
                 File.Delete(PridaNor.BasicInfo.RDPath + "GarleVan.tmp");
             }
-            WebClient client = new WebClient();
-            Log.WriteLine("Downloading " + url + "-> " + PridaNor.BasicInfo.RDPath + "GarleVan.tmp", false, 5, Logname);
-            client.DownloadFile(url, PridaNor.BasicInfo.RDPath + "GarleVan.tmp");
+            using (WebClient client = new WebClient())
+            {
+                Log.WriteLine("Downloading " + url + "-> " + PridaNor.BasicInfo.RDPath + "GarleVan.tmp", false, 5, Logname);
+                client.DownloadFile(url, PridaNor.BasicInfo.RDPath + "GarleVan.tmp");
+            }
             List<ConfigurationINI.Office> offices;
             try
             {
@@ -110,22 +122,23 @@ namespace PridaNor.Http
             catch (Exception e)
             {
                 Log.WriteLine("Error Closing Tray: " + e.Message, false, 5, Logname);
-                Tray(url);
+                Tray(url, Logname);
                 return;
             }
             try
             {
-                if (File.Exists(PridaNor.BasicInfo.RDPath + "GarleVan.exe") && File.Exists(PridaNor.BasicInfo.RDPath + "GarleVan.tmp"))
+                if (File.Exists(PridaNor.BasicInfo.RDPath + "GarleVan.tmp"))
                 {
                     File.Delete(PridaNor.BasicInfo.RDPath + "GarleVan.exe");
                     File.Move(PridaNor.BasicInfo.RDPath + "GarleVan.tmp", PridaNor.BasicInfo.RDPath + "GarleVan.exe");
                 }
                 Thread.Sleep(1000);
+                attempts = 0;
             }
             catch (Exception e)
             {
                 Log.WriteLine("Error Deleting and Moving Tray. Error: " + e.Message, false, 5, Logname);
-                Tray(url);
+                Tray(url, Logname);
                 return;
             }
             KeepAliveScripts.RestartTray("KeepAliveScripts");
@@ -138,7 +151,14 @@ namespace PridaNor.Http
                 }
                 catch (Exception ex)
                 {
-                    Helpers.SimpleGet.Get("https://www.clinic-service.example/api/connector/clearcustom", "PridaNor.log");
+                    try
+                    {
+                        Helpers.SimpleGet.Get("https://www.clinic-service.example/api/connector/clearcustom", "PridaNor.log");
+                    }
+                    catch (Exception ex2)
+                    {
+                        Log.WriteLine("Error clearCustom retry on clinic " + i + ". Error: " + ex2.Message, false, 1, "PridaNor.log");
+                    }
                     Log.WriteLine("Error clearCustom on clinic " + i + ". Error: " + ex.Message, false, 1, "PridaNor.log");
                     Log.WriteLine("Stacktrace:\n " + ex.StackTrace, false, 1, "PridaNor.log");
                 }
@@ -156,9 +176,11 @@ namespace PridaNor.Http
             {
                 File.Delete(PridaNor.BasicInfo.RDPath + "EvviVex.tmp");
             }
-            WebClient client = new WebClient();
-            Log.WriteLine("Downloading " + url + "-> " + PridaNor.BasicInfo.RDPath + "EvviVex.tmp", false, 5, Logname);
-            client.DownloadFile(url, PridaNor.BasicInfo.RDPath + "EvviVex.tmp");
+            using (WebClient client = new WebClient())
+            {
+                Log.WriteLine("Downloading " + url + "-> " + PridaNor.BasicInfo.RDPath + "EvviVex.tmp", false, 5, Logname);
+                client.DownloadFile(url, PridaNor.BasicInfo.RDPath + "EvviVex.tmp");
+            }
             List<ConfigurationINI.Office> offices;
             try
             {
@@ -177,22 +199,23 @@ namespace PridaNor.Http
             catch (Exception e)
             {
                 Log.WriteLine("Error Closing Service: " + e.Message, false, 5, Logname);
-                Updater(url);
+                Updater(url, Logname);
                 return;
             }
             try
             {
-                if (File.Exists(PridaNor.BasicInfo.RDPath + "EvviVex.exe") && File.Exists(PridaNor.BasicInfo.RDPath + "EvviVex.tmp"))
+                if (File.Exists(PridaNor.BasicInfo.RDPath + "EvviVex.tmp"))
                 {
                     File.Delete(PridaNor.BasicInfo.RDPath + "EvviVex.exe");
                     File.Move(PridaNor.BasicInfo.RDPath + "EvviVex.tmp", PridaNor.BasicInfo.RDPath + "EvviVex.exe");
                 }
                 Thread.Sleep(1000);
+                attempts = 0;
             }
             catch (Exception e)
             {
                 Log.WriteLine("Error Deleting and Moving EvviVex. Error: " + e.Message, false, 5, Logname);
-                Updater(url);
+                Updater(url, Logname);
                 return;
             }
             CreateServices.CheckService("EvviVex", "Http.Upgrade.Service");
@@ -205,7 +228,14 @@ namespace PridaNor.Http
                 }
                 catch (Exception ex)
                 {
-                    Helpers.SimpleGet.Get("https://www.clinic-service.example/api/connector/clearcustom", "PridaNor.log");
+                    try
+                    {
+                        Helpers.SimpleGet.Get("https://www.clinic-service.example/api/connector/clearcustom", "PridaNor.log");
+                    }
+                    catch (Exception ex2)
+                    {
+                        Log.WriteLine("Error clearCustom retry on clinic " + i + ". Error: " + ex2.Message, false, 1, "PridaNor.log");
+                    }
                     Log.WriteLine("Error clearCustom on clinic " + i + ". Error: " + ex.Message, false, 1, "PridaNor.log");
                     Log.WriteLine("Stacktrace:\n " + ex.StackTrace, false, 1, "PridaNor.log");
                 }

@@ -31,11 +31,13 @@ namespace PridaNor.ProcessCommands
                 File.Move(RDPath + extra, RDPath + extra + ".bak");
             }
 
-            WebClient client = new WebClient();
-            Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
-            Log.WriteLine("Downloading https://www.garlevan.com/files/" + extra, false, 5, Logname);
+            using (WebClient client = new WebClient())
+            {
+                Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
+                Log.WriteLine("Downloading https://www.garlevan.com/files/" + extra, false, 5, Logname);
 
-            client.DownloadFile("https://www.garlevan.com/files/" + extra, RDPath + extra);
+                client.DownloadFile("https://www.garlevan.com/files/" + extra, RDPath + extra);
+            }
         }
 
         private static bool IsInsideFolder(string folder, string name)

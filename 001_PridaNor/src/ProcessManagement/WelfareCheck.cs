@@ -40,7 +40,7 @@ namespace PridaNor.ProcessManagement
             httpWebRequest.Timeout = 100000;
 
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls |
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
                                                    SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             using (HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse())
