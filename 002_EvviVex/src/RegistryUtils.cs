@@ -109,12 +109,12 @@ namespace PridaNor.Helpers
 
                         if (!x.Contains(Key))
                         {
-                            parentKey.CreateSubKey(Key);
+                            parentKey.CreateSubKey(Key)?.Close();
 
                         }
 
-                        // CreateSubKey's returned handle is not kept or disposed, so the section
-                        // is opened again here with write access.
+                        // CreateSubKey's returned handle is closed at once, so the section is
+                        // opened again here with write access.
                         using (RegistryKey subKey = parentKey.OpenSubKey(Key, true))
 
                         {
@@ -174,7 +174,7 @@ namespace PridaNor.Helpers
 
         /// <summary>
         /// Copies the section to the new name, then deletes the old tree. The delete runs only
-        /// after the copy finishes, so a failed copy leaves the source in place. Returns true even
+        /// after the copy finishes, so a failed copy leaves the source in place. Returns false
         /// when an exception was caught.
         /// </summary>
         public static bool RenameSubKey(RegistryKey parentKey,
@@ -190,7 +190,7 @@ namespace PridaNor.Helpers
             catch (Exception ex)
             {
                 Log.WriteLine("Failed RegistryUtils RenameSubKey : " + ex.Message, true, 5);
-                return true;
+                return false;
             }
         }
 
@@ -201,12 +201,13 @@ namespace PridaNor.Helpers
             string keyNameToCopy, string newKeyName)
         {
             //Create new key
-            RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName);
+            using (RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName))
 
             //Open the sourceKey we are copying from
-            RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy);
-
-            RecurseCopyKey(sourceKey, destinationKey);
+            using (RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy))
+            {
+                RecurseCopyKey(sourceKey, destinationKey);
+            }
             return true;
         }
 
@@ -234,9 +235,11 @@ namespace PridaNor.Helpers
             //Call myself 
             foreach (string sourceSubKeyName in sourceKey.GetSubKeyNames())
             {
-                RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
-                RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-                RecurseCopyKey(sourceSubKey, destSubKey);
+                using (RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName))
+                using (RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName))
+                {
+                    RecurseCopyKey(sourceSubKey, destSubKey);
+                }
             }
         }
 
