@@ -54,7 +54,7 @@ namespace PridaNor.Tests
         }
 
         [Fact]
-        public void CleanOldFiles_DeletesTempFolderHoldingGarleVanFiles()
+        public void CleanOldFiles_DeletesFolderOfManyGarleVanFiles_AndOldFilesOnly()
         {
             // CleanOldFiles deletes whole folders under the temp folder: run it only inside the
             // folder that the test command gives as TMPDIR.
