@@ -45,10 +45,9 @@ namespace PridaNor.Helpers
             L3 = 0;
             foreach (Processor.SYSTEM_LOGICAL_PROCESSOR_INFORMATION item in Processor.LogicalProcessorInformation)
             {
-                Processor.SYSTEM_LOGICAL_PROCESSOR_INFORMATION item2 = item;
-                if (item2.Relationship == Processor.LOGICAL_PROCESSOR_RELATIONSHIP.RelationCache && ((ulong)(UIntPtr)item2.ProcessorMask & 1uL) != 0L)
+                if (item.Relationship == Processor.LOGICAL_PROCESSOR_RELATIONSHIP.RelationCache && ((ulong)item.ProcessorMask & 1uL) != 0L)
                 {
-                    Processor.CACHE_DESCRIPTOR cache = item2.ProcessorInformation.Cache;
+                    Processor.CACHE_DESCRIPTOR cache = item.ProcessorInformation.Cache;
                     switch (cache.Level)
                     {
                         case 1:
@@ -177,19 +176,19 @@ namespace PridaNor.Helpers
                     GetLogicalProcessorInformation(IntPtr.Zero, ref ReturnLength);
                     if (Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER)
                     {
-                        IntPtr intPtr = Marshal.AllocHGlobal((int)ReturnLength);
+                        IntPtr buffer = Marshal.AllocHGlobal((int)ReturnLength);
                         try
                         {
-                            if (GetLogicalProcessorInformation(intPtr, ref ReturnLength))
+                            if (GetLogicalProcessorInformation(buffer, ref ReturnLength))
                             {
-                                int num = Marshal.SizeOf(typeof(SYSTEM_LOGICAL_PROCESSOR_INFORMATION));
-                                int num2 = (int)ReturnLength / num;
-                                _logicalProcessorInformation = new SYSTEM_LOGICAL_PROCESSOR_INFORMATION[num2];
-                                IntPtr ptr = intPtr;
-                                for (int i = 0; i < num2; i++)
+                                int structSize = Marshal.SizeOf(typeof(SYSTEM_LOGICAL_PROCESSOR_INFORMATION));
+                                int count = (int)ReturnLength / structSize;
+                                _logicalProcessorInformation = new SYSTEM_LOGICAL_PROCESSOR_INFORMATION[count];
+                                IntPtr ptr = buffer;
+                                for (int i = 0; i < count; i++)
                                 {
                                     _logicalProcessorInformation[i] = (SYSTEM_LOGICAL_PROCESSOR_INFORMATION)Marshal.PtrToStructure(ptr, typeof(SYSTEM_LOGICAL_PROCESSOR_INFORMATION));
-                                    ptr += num;
+                                    ptr += structSize;
                                 }
 
                                 return _logicalProcessorInformation;
@@ -197,7 +196,7 @@ namespace PridaNor.Helpers
                         }
                         finally
                         {
-                            Marshal.FreeHGlobal(intPtr);
+                            Marshal.FreeHGlobal(buffer);
                         }
                     }
 
