@@ -606,12 +606,12 @@ namespace PridaNor.ConfigFileManagement
                 // whatever IgnoreRegistry holds.
                 string[] ignoreSettings = new string[] { "DebugMode", "DebugLevel", "RawDataPath", "PMSVersion", "RemoteSupport", "CallpopEnabled", "SoftwareName", "CallpopAccountID", "CallpopIntegrationKey" };
 
-                string RegToken = "";
+                string RegValue = "";
                 try
                 {
-                    // A failed registry read is only logged; RegToken stays empty, so the method
+                    // A failed registry read is only logged; RegValue stays empty, so the method
                     // treats the key as having no registry value.
-                    RegToken = RegistryUtils.GetValue(Category, Setting);
+                    RegValue = RegistryUtils.GetValue(Category, Setting);
                 }
                 catch (Exception ex)
                 {
@@ -620,7 +620,7 @@ namespace PridaNor.ConfigFileManagement
                 // If there is NO registry value
                 try
                 {
-                    switch (string.IsNullOrEmpty(RegToken))
+                    switch (string.IsNullOrEmpty(RegValue))
                     {
                         case true:
 
@@ -662,7 +662,7 @@ namespace PridaNor.ConfigFileManagement
                             RegistryUtils.SetValue(Category, Setting, INIConfig[Category][Setting], false);
                         }
                         INIConfig[Category].AddKey(Setting);
-                        INIConfig[Category][Setting] = RegToken;
+                        INIConfig[Category][Setting] = RegValue;
                         WriteConfig();
                         return true;
                     }
@@ -683,9 +683,9 @@ namespace PridaNor.ConfigFileManagement
                     {
                         INIConfig[Category].AddKey(Setting);
                     }
-                    if (!string.IsNullOrEmpty(RegToken) && string.IsNullOrEmpty(INIConfig[Category][Setting]))
+                    if (!string.IsNullOrEmpty(RegValue) && string.IsNullOrEmpty(INIConfig[Category][Setting]))
                     {
-                        INIConfig[Category][Setting] = RegToken;
+                        INIConfig[Category][Setting] = RegValue;
                         WriteConfig();
                         return true;
                     }

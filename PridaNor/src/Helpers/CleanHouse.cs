@@ -39,8 +39,8 @@ namespace PridaNor.Helpers
                 string[] files = Directory.GetFiles(PridaNor.BasicInfo.RDPath, "R*.zip", SearchOption.AllDirectories);
                 foreach (string file in files)
                 {
-                    FileInfo dir = new FileInfo(file);
-                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 5)
+                    FileInfo fileInfo = new FileInfo(file);
+                    if (DateTime.Now.Subtract(fileInfo.LastAccessTime).TotalDays > 5)
                     {
                         try
                         {
@@ -64,8 +64,8 @@ namespace PridaNor.Helpers
                 string[] files = Directory.GetFiles(PridaNor.BasicInfo.RDPath, "R*.gz", SearchOption.AllDirectories);
                 foreach (string file in files)
                 {
-                    FileInfo dir = new FileInfo(file);
-                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 5)
+                    FileInfo fileInfo = new FileInfo(file);
+                    if (DateTime.Now.Subtract(fileInfo.LastAccessTime).TotalDays > 5)
                     {
                         try
                         {
@@ -89,8 +89,8 @@ namespace PridaNor.Helpers
                 string[] files = Directory.GetFiles(PridaNor.BasicInfo.RDPath, "PostError*.*", SearchOption.AllDirectories);
                 foreach (string file in files)
                 {
-                    FileInfo dir = new FileInfo(file);
-                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 2)
+                    FileInfo fileInfo = new FileInfo(file);
+                    if (DateTime.Now.Subtract(fileInfo.LastAccessTime).TotalDays > 2)
                     {
                         try
                         {
@@ -114,8 +114,8 @@ namespace PridaNor.Helpers
                 string[] files = Directory.GetFiles(PridaNor.BasicInfo.RDPath, "PostJSONData*.*", SearchOption.AllDirectories);
                 foreach (string file in files)
                 {
-                    FileInfo dir = new FileInfo(file);
-                    if (DateTime.Now.Subtract(dir.LastAccessTime).TotalDays > 2)
+                    FileInfo fileInfo = new FileInfo(file);
+                    if (DateTime.Now.Subtract(fileInfo.LastAccessTime).TotalDays > 2)
                     {
                         try
                         {

@@ -48,20 +48,20 @@ namespace PridaNor.Helpers
                 var wc = new WebClient();
                 Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
 
-                var newDir = BasicInfo.RDPath + "EvviVex.exe";
+                var updaterPath = BasicInfo.RDPath + "EvviVex.exe";
                 if (!File.Exists(BasicInfo.RDPath + "EvviVex.exe"))
                 {
-                    wc.DownloadFile("https://www.vendor.example/files/EvviVex.exe", newDir);
+                    wc.DownloadFile("https://www.vendor.example/files/EvviVex.exe", updaterPath);
                     Thread.Sleep(2000);
                 }
                 else
                 {
                     try
                     {
-                        wc.DownloadFile("https://www.vendor.example/files/EvviVex.exe", newDir + ".temp");
+                        wc.DownloadFile("https://www.vendor.example/files/EvviVex.exe", updaterPath + ".temp");
                         Thread.Sleep(2000);
-                        var oldVersion = new Version(FileVersionInfo.GetVersionInfo(newDir).FileVersion);
-                        var newestVersion = new Version(FileVersionInfo.GetVersionInfo(newDir + ".temp").FileVersion);
+                        var oldVersion = new Version(FileVersionInfo.GetVersionInfo(updaterPath).FileVersion);
+                        var newestVersion = new Version(FileVersionInfo.GetVersionInfo(updaterPath + ".temp").FileVersion);
 
                         if (newestVersion.CompareTo(oldVersion) >= 1)
                         {
@@ -77,15 +77,15 @@ namespace PridaNor.Helpers
                                 }
                                 Thread.Sleep(2000);
                             }
-                            File.Delete(newDir);
+                            File.Delete(updaterPath);
                             Thread.Sleep(2000);
-                            File.Move(newDir + ".temp", newDir);
+                            File.Move(updaterPath + ".temp", updaterPath);
                         }
                         else
                         {
                             Log.WriteLine("You already have latest copy of EvviVex.", false, 5, Logname);
                             Thread.Sleep(2000);
-                            File.Delete(newDir + ".temp");
+                            File.Delete(updaterPath + ".temp");
                         }
                     }
                     catch (Exception ex)
@@ -120,13 +120,13 @@ namespace PridaNor.Helpers
                         {
                             try
                             {       // REM-1517, adding Authorization header to http.                             
-                                var clearCustomUrlResponse = SimpleGet.Get("https://www.vendor.example/api/connector/clearcustom", "PridaNor.log", offices[i].BearerToken);
+                                SimpleGet.Get("https://www.vendor.example/api/connector/clearcustom", "PridaNor.log", offices[i].BearerToken);
                             }
                             catch (Exception ex)
                             {       // retry without authorization header.                            
                                 try
                                 {
-                                    var clearCustomUrlResponse = SimpleGet.Get("https://www.vendor.example/api/connector/clearcustom", "PridaNor.log");
+                                    SimpleGet.Get("https://www.vendor.example/api/connector/clearcustom", "PridaNor.log");
                                 }
                                 catch (Exception ex2)
                                 {
