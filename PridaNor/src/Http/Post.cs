@@ -36,9 +36,6 @@ namespace PridaNor.Http
                     AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate
                 };
 
-                Random rnd = new Random();
-                int randomseconds = rnd.Next(0, 100);
-
                 Message = Regex.Replace(Message, @"[^\u001F-\u007F]+", string.Empty);
 
                 StringContent jsonContent = new StringContent(Message);
@@ -65,17 +62,14 @@ namespace PridaNor.Http
                             {
                                 client.DefaultRequestHeaders.Add("Authorization", "Bearer " + Token);
 
-                                using (StreamWriter writer = new StreamWriter(new MemoryStream()))
-                                {
-                                    client.DefaultRequestHeaders.AcceptEncoding.Add(
-                                    new StringWithQualityHeaderValue("gzip"));
+                                client.DefaultRequestHeaders.AcceptEncoding.Add(
+                                new StringWithQualityHeaderValue("gzip"));
 
-                                    bytes = Compression.Compress(new MemoryStream(Encoding.UTF8.GetBytes(Message)));
+                                bytes = Compression.Compress(new MemoryStream(Encoding.UTF8.GetBytes(Message)));
 
-                                    metaDataContent = new ByteArrayContent(bytes);
-                                    metaDataContent.Headers.ContentEncoding.Add("gzip");
-                                    metaDataContent.Headers.TryAddWithoutValidation("Content-Type", "gzip");
-                                }
+                                metaDataContent = new ByteArrayContent(bytes);
+                                metaDataContent.Headers.ContentEncoding.Add("gzip");
+                                metaDataContent.Headers.TryAddWithoutValidation("Content-Type", "gzip");
                             }
                             else
                             {
@@ -106,7 +100,7 @@ namespace PridaNor.Http
                                 {
                                     try
                                     {
-                                        var deserializedResponse = JsonConvert.DeserializeObject<ProcessManagement.WelfareCheck.Data>(responseString);
+                                        JsonConvert.DeserializeObject<ProcessManagement.WelfareCheck.Data>(responseString);
                                     }
                                     catch (Exception ex)
                                     {
@@ -146,7 +140,7 @@ namespace PridaNor.Http
                                 {
                                     try
                                     {
-                                        var deserializedResponse = JsonConvert.DeserializeObject<ProcessManagement.WelfareCheck.Data>(responseString);
+                                        JsonConvert.DeserializeObject<ProcessManagement.WelfareCheck.Data>(responseString);
                                     }
                                     catch (Exception ex)
                                     {
@@ -154,7 +148,7 @@ namespace PridaNor.Http
                                         {
                                             Log.WriteLine("PridaNor -> PostMessage: Error - var deserializedResponse. Posting Uncompressed. Error: " + ex.Message + "\n" + responseString, false, 3, "PridaNor.log");
                                             Log.WriteLine("PridaNor -> PostMessage: Posting Uncompressed jsonContent: " + jsonContent.ReadAsStringAsync().Result, false, 3, "PridaNor.log");
-                                            Log.WriteLine("PridaNor -> PostMessage: Posting Uncompressed Message: " + Message.ToString(), false, 3, "PridaNor.log");
+                                            Log.WriteLine("PridaNor -> PostMessage: Posting Uncompressed Message: " + Message, false, 3, "PridaNor.log");
                                         }
                                         catch (Exception ex2)
                                         {
